@@ -48,6 +48,12 @@ namespace HPBroadcastServer
             eventLog1.Log = "Application";
         }
 
+        // The main entry point for the process
+        static void Main()
+        {
+            ServiceBase.Run(new HPBroadcastServerWinService());
+        }
+
         /// <summary>
         /// Picks the local IPv4 address on the peer's subnet, so a client can reach it directly.
         /// </summary>
@@ -105,6 +111,8 @@ namespace HPBroadcastServer
                 // Create the thread object.
                 ThreadStart lThreadring = new ThreadStart(ListenerThread);
                 Thread fCurrentThread = new Thread(lThreadring);
+                // A background thread ends with the process, so a stopped service answers no more.
+                fCurrentThread.IsBackground = true;
                 // Listening runs on its own thread so OnStart returns at once and the service
                 // control manager does not time out.
                 fCurrentThread.Start();
@@ -206,8 +214,7 @@ namespace HPBroadcastServer
 
         protected override void OnStop()
         {
-            // Only a log entry is written here; the listener thread and its socket are not
-            // signalled.
+            // The listener is a background thread: it ends with the process once the service stops.
             eventLog1.WriteEntry("Stopping service...");
         }
 
