@@ -19,8 +19,7 @@ namespace HPBroadcastServer.Tests
 	{
 		const string TestAddress = "10.77.0.1";
 		const int Port = 47501;
-		const string LocalUrl = "<value name=\"ServerURL\" type=\"string\">http://127.0.0.1:8080/update</value>";
-		const string PortValue = "<value name=\"Port\" type=\"int\">47501</value>";
+		static readonly string PortValue = "<value name=\"Port\" type=\"int\">" + Port + "</value>";
 
 		readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 		readonly string exe = new Uri(typeof(HPBroadcastServerWinService).Assembly.CodeBase).LocalPath;
@@ -31,13 +30,19 @@ namespace HPBroadcastServer.Tests
 			string key = Path.Combine(dir, "registry/LocalMachine/system/currentcontrolset/services/ixvevo broadcast server");
 			Directory.CreateDirectory(key);
 			File.WriteAllText(Path.Combine(key, "values.xml"), "<values>" + values + "</values>");
-			var info = new ProcessStartInfo("mono-service", "-l:" + dir + "/lock \"" + exe + "\"") { UseShellExecute = false };
+			string lockFile = Path.Combine(dir, "lock");
+			var info = new ProcessStartInfo("mono-service", "-l:" + lockFile + " \"" + exe + "\"") { UseShellExecute = false };
 			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(dir, "registry");
 			info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(dir, "log");
 			Process.Start(info).WaitForExit();
 			// The daemon writes its pid to the lock file after mono-service returns.
-			WaitFor(() => File.Exists(dir + "/lock") && File.ReadAllText(dir + "/lock").Trim() != "");
-			pid = File.ReadAllText(dir + "/lock").Trim();
+			WaitFor(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim() != "");
+			pid = File.ReadAllText(lockFile).Trim();
+		}
+
+		static string UrlValue(string url)
+		{
+			return "<value name=\"ServerURL\" type=\"string\">" + url + "</value>";
 		}
 
 		string Log()
@@ -94,7 +99,7 @@ namespace HPBroadcastServer.Tests
 		[Fact]
 		public void StartsAnswersClientsOnlyAndStops()
 		{
-			Start(LocalUrl + PortValue);
+			Start(UrlValue("http://127.0.0.1:8080/update") + PortValue);
 			WaitForLog("Waiting to receive datagrams...");
 			Assert.Throws<SocketException>(() => Send(TestAddress, "127.0.0.1", "Hello"));
 			Assert.Equal("ServerURL=http://" + TestAddress + ":8080/update", Send(TestAddress, "127.0.0.1", "Client=abc"));
@@ -111,7 +116,7 @@ namespace HPBroadcastServer.Tests
 		[InlineData("http://127.0.0.1:8080/update", "127.0.0.1", TestAddress, "Could not find a correct adapter to communicate with 127.0.0.1")]
 		public void AnswersEmptyUrlWhenItCannotServe(string url, string from, string to, string entry)
 		{
-			Start("<value name=\"ServerURL\" type=\"string\">" + url + "</value>" + PortValue);
+			Start(UrlValue(url) + PortValue);
 			WaitForLog("Waiting to receive datagrams...");
 			Assert.Equal("ServerURL=", Send(from, to, "Client=abc"));
 			Assert.Contains(entry, Log());
