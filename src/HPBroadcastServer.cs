@@ -129,6 +129,7 @@ namespace HPBroadcastServer
         {
             IPEndPoint ep = null;
             UdpClient u = null;
+            UdpClient us = null;
             string serverIP = null;
             string registryKey = null;
             string defaultBroadcastUrl = null;
@@ -172,7 +173,7 @@ namespace HPBroadcastServer
                         // The reply goes to the sender's address but to the configured port rather
                         // than the sender's source port, so the client must listen on that same
                         // port.
-                        UdpClient us = new UdpClient(ep.Address.ToString(), serverPortNumber);
+                        us = new UdpClient(ep.Address.ToString(), serverPortNumber);
                         int index = defaultBroadcastUrl.IndexOf(serverIP);
                         if (index != -1)
                         {
@@ -203,11 +204,16 @@ namespace HPBroadcastServer
                         us.Close();
                     }
                 }
-                u.Close();
             }
             catch (Exception e)
             {
                 eventLog1.WriteEntry(e.ToString(), EventLogEntryType.Error);
+            }
+            finally
+            {
+                // The loop only ends with an exception: both clients are closed here.
+                if (us != null) us.Close();
+                if (u != null) u.Close();
             }
 
         }        
