@@ -104,23 +104,20 @@ namespace HPBroadcastServer
 
         protected override void OnStart(string[] args)
         {
-            Exception l_exPT1 = null;
             eventLog1.WriteEntry("Starting service...");
             try
             {
                 // Create the thread object.
-                ThreadStart lThreadring = new ThreadStart(ListenerThread);
-                Thread fCurrentThread = new Thread(lThreadring);
+                Thread listenerThread = new Thread(new ThreadStart(ListenerThread));
                 // A background thread ends with the process, so a stopped service answers no more.
-                fCurrentThread.IsBackground = true;
+                listenerThread.IsBackground = true;
                 // Listening runs on its own thread so OnStart returns at once and the service
                 // control manager does not time out.
-                fCurrentThread.Start();
+                listenerThread.Start();
             }
             catch (Exception e)
             {
-                l_exPT1 = e;
-                eventLog1.WriteEntry(l_exPT1.ToString(), EventLogEntryType.Error);
+                eventLog1.WriteEntry(e.ToString(), EventLogEntryType.Error);
             }
 
         }
