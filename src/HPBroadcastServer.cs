@@ -155,18 +155,17 @@ namespace HPBroadcastServer
                 eventLog1.WriteEntry("Waiting to receive datagrams...");
                 // Runs until an exception is raised; any failure while binding, receiving or
                 // sending ends the thread and is logged once, with no further replies.
-                while (1 != 0)
+                while (true)
                 {
                     // Blocks until a datagram arrives; ep is overwritten with the sender's address
                     // and port.
                     Byte[] receivedBytes = u.Receive(ref ep);
-                    string server = Encoding.ASCII.GetString(receivedBytes);
-                    string serverResponse = server.ToString();
+                    string receivedMessage = Encoding.ASCII.GetString(receivedBytes);
                     string urlToSend = "";
                     // Datagrams without the "Client=" prefix get no reply.
-                    if (serverResponse.StartsWith("Client="))
+                    if (receivedMessage.StartsWith("Client="))
                     {                        
-                        eventLog1.WriteEntry("Received datagram: '" + server.ToString() + "' from " + ep.Address.ToString() + ":" + ep.Port);
+                        eventLog1.WriteEntry("Received datagram: '" + receivedMessage + "' from " + ep.Address.ToString() + ":" + ep.Port);
                         // The reply goes to the sender's address but to the configured port rather
                         // than the sender's source port, so the client must listen on that same
                         // port.
