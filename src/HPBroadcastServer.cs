@@ -59,8 +59,7 @@ namespace HPBroadcastServer
         /// </summary>
         protected string GetCorrectIP(IPAddress dstaddr)
         {
-            string strFormattedAddress = null;
-            strFormattedAddress = "";
+            string strFormattedAddress = "";
             NetworkInterface[] fNics = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface fCurNic in fNics)
             {
@@ -72,7 +71,7 @@ namespace HPBroadcastServer
                     {
                         // Only IPv4, non-loopback addresses are compared, so the loop below can
                         // index exactly four bytes of address, mask and peer.
-                        if (fAddressInfo.Address.AddressFamily.ToString() == ProtocolFamily.InterNetwork.ToString() &&
+                        if (fAddressInfo.Address.AddressFamily == AddressFamily.InterNetwork &&
                             !IPAddress.IsLoopback(fAddressInfo.Address))
                         {
                             bool found = true;
