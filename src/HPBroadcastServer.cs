@@ -22,7 +22,7 @@ namespace HPBroadcastServer
 
         // Cliente y buffer que contienen lo que se ha recibido/enviado.
         public Socket workSocket = null;
-        public byte[] buffer = new byte[1024];
+        public byte[] buffer = new byte[BufferSize];
 
         // Cadena usada para guardar lo recibido/enviado.
         public StringBuilder sb = new StringBuilder();
